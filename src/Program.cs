@@ -141,6 +141,9 @@ internal class Program
         app.UseAuthorization();
 
         app.MapDefaultControllerRoute();
+        app.Map("/ws", async context =>
+            await context.RequestServices.GetRequiredService<WebSocketHandler>()
+                .ProcessWebSocket(await context.WebSockets.AcceptWebSocketAsync()));
         app.Run();
     }
 }
