@@ -55,6 +55,7 @@ namespace DeviceSearchUtility.Controllers {
             return StatusCode(200,response);
         }
 
+        [NonAction]
         public string GetValue(string str)
         {
             int indexOfColon = str.IndexOf(":");    // Find the index of the colon
