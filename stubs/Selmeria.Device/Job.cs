@@ -35,13 +35,14 @@ namespace Selmeria.Device.Job
 
                 var statusList = new List<IDDDeviceOperationStatus>();
                 _setCallBack?.Invoke("deviceOperation", "start", statusList);
-                var devices = requests.Select(r => StandInDevices.Find(address(r))).ToList();
+                var addresses = requests.Select(address).ToList();
+                var devices = addresses.Select(StandInDevices.Find).ToList();
                 for (int i = 0; i < requests.Count; i++)
                 {
                     statusList.Add(new IDDDeviceOperationStatus
                     {
-                        ipAddress = devices[i]?.ipAddress ?? address(requests[i]).ipAddress,
-                        macAddress = devices[i]?.macAddress ?? address(requests[i]).macAddress,
+                        ipAddress = devices[i]?.ipAddress ?? addresses[i].ipAddress,
+                        macAddress = devices[i]?.macAddress ?? addresses[i].macAddress,
                         modelName = devices[i]?.modelName,
                         serverName = devices[i]?.serverName,
                         status = "running"
