@@ -55,7 +55,7 @@ internal class Program
 
         builder.Services.AddHttpClient("DSU-G2", c =>
         {
-            c.BaseAddress = new Uri("https://*:5005/");
+            c.BaseAddress = new Uri("https://localhost:5005/");
             c.Timeout = new TimeSpan(0, 2, 0);
         })
         .ConfigurePrimaryHttpMessageHandler(h =>
@@ -66,10 +66,12 @@ internal class Program
             handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
 #pragma warning restore CA5359 // Do Not Disable Certificate Validation
 
-            // Set a custom certificate validation callback function
+            // Set a custom certificate validation callback function: a valid certificate, or the device.pfx one that this program serves
             handler.ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
             {
-                return true;
+                return policyErrors == System.Net.Security.SslPolicyErrors.None
+                    || cert?.RawData.SequenceEqual(System.Security.Cryptography.X509Certificates.X509CertificateLoader
+                        .LoadPkcs12FromFile(Path.Combine(builder.Environment.ContentRootPath, "device.pfx"), "<pfx-password>").RawData) == true;
             };
 
             return handler;

@@ -96,6 +96,14 @@ namespace DeviceSearchUtility {
                 //Send closewebsocket message to the front-end
                 WSClose($"{webSocket.GetHashCode()} WebSocket connection closed unexpectedly.");
 
+                if (WebSockets.Count == 0)
+                {
+                    //List cache of device
+                    Selmeria.Device.TPEInformation.DsList.OneInfoList.Clear();
+                    //stop looking for device
+                    Selmeria.Device.Scanning.DsFindDevice.StopFindDevice();
+                }
+
             }
             catch (Exception ex)
             {
@@ -106,6 +114,13 @@ namespace DeviceSearchUtility {
                 WebSockets.TryRemove(webSocket.GetHashCode(), out _);
                 //Send closewebsocket message to the front-end
                 WSClose($"{webSocket.GetHashCode()} WebSocket connection closed unexpectedly due to{ex.Message}");
+                if (WebSockets.Count == 0)
+                {
+                    //List cache of device
+                    Selmeria.Device.TPEInformation.DsList.OneInfoList.Clear();
+                    //stop looking for device
+                    Selmeria.Device.Scanning.DsFindDevice.StopFindDevice();
+                }
             }
         }
         #region websocket send function
@@ -114,11 +129,22 @@ namespace DeviceSearchUtility {
             var bytes = Encoding.UTF8.GetBytes(message);
             var arraySegment = new ArraySegment<byte>(bytes, 0, bytes.Length);
 
-            Parallel.ForEach(WebSockets.Values, async webSocket =>
+            Parallel.ForEach(WebSockets.Values, webSocket =>
             {
                 if (webSocket.State == WebSocketState.Open && idx == webSocket.GetHashCode())
                 {
-                    await webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None);
+                    try
+                    {
+                        //One send at a time on each connection; a client that drops meanwhile is removed by ProcessWebSocket
+                        lock (webSocket)
+                        {
+                            webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Exception: " + ex.Message);
+                    }
                 }
             });
         }
@@ -127,11 +153,22 @@ namespace DeviceSearchUtility {
             var bytes = Encoding.UTF8.GetBytes(message);
             var arraySegment = new ArraySegment<byte>(bytes, 0, bytes.Length);
 
-            Parallel.ForEach(WebSockets.Values, async webSocket =>
+            Parallel.ForEach(WebSockets.Values, webSocket =>
             {
                 if (webSocket.State == WebSocketState.Open)
                 {
-                    await webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None);
+                    try
+                    {
+                        //One send at a time on each connection; a client that drops meanwhile is removed by ProcessWebSocket
+                        lock (webSocket)
+                        {
+                            webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Exception: " + ex.Message);
+                    }
                 }
             });
 

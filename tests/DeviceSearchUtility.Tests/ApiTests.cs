@@ -4,7 +4,9 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
+using DeviceSearchUtility.Controllers;
 using Selmeria.Device.Job;
+using Selmeria.Device.TPEInformation;
 
 // The stand-in devices and the WebSocket list are shared state: the tests take turns.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -158,6 +160,21 @@ namespace DeviceSearchUtility.Tests
             Assert.Matches(@"^-?\d+ closed the WebSocket connection\.$", (string?)notice["message"]);
             await staying.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             await WaitForWebSockets(0);
+        }
+
+        [Fact]
+        public async Task ProgressSentAsTheLastClientDropsIsSkippedAndTheDeviceCacheIsCleared()
+        {
+            DsList.OneInfoList.Add(new IDDDeviceAddress { ipAddress = "198.51.100.10" });
+            var dropping = await Connect();
+            await WaitForWebSockets(1);
+
+            // The client goes without the close handshake as a job sends its progress.
+            dropping.Abort();
+            AssignIPController.wsAssignIp("deviceOperation", "start", new List<IDDDeviceOperationStatus>());
+            await WaitForWebSockets(0);
+
+            Assert.Empty(DsList.OneInfoList);
         }
 
         [Fact]
