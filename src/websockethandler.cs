@@ -20,7 +20,7 @@ namespace DeviceSearchUtility {
         public static ConcurrentDictionary<int, WebSocket> WebSockets = new ConcurrentDictionary<int, WebSocket>();
         //default websocket definitions
         private readonly ILogger logger;
-        //default contructor of Websocket
+        //default constructor of Websocket
         public WebSocketHandler() { }
         public WebSocketHandler(ILogger<WebSocketHandler> logger)
         {
@@ -35,7 +35,7 @@ namespace DeviceSearchUtility {
         }
         public async Task ProcessWebSocket(WebSocket webSocket)
         {
-            //Buffer for the dara received
+            //Buffer for the data received
             var buffer = new byte[1024 * 4];
 
             //Default storage path
@@ -124,7 +124,7 @@ namespace DeviceSearchUtility {
             }
         }
         #region websocket send function
-        public void Uincast(string message, int idx)
+        public void Unicast(string message, int idx)
         {
             var bytes = Encoding.UTF8.GetBytes(message);
             var arraySegment = new ArraySegment<byte>(bytes, 0, bytes.Length);
