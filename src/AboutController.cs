@@ -33,7 +33,7 @@ namespace DeviceSearchUtility.Controllers {
                 int indexOfProduct = verinfo.IndexOf("Product");    // Find the index of the product
                 int indexOfVersion = verinfo.IndexOf("Version");        // Find the index of the version
                 int indexOfDate = verinfo.IndexOf("Date");              // Find the index of the date
-                int indexOfTag = verinfo.IndexOf("Company");                // Find the index of the tag
+                int indexOfCompany = verinfo.IndexOf("Company");            // Find the index of the company
 
                 String productName = verinfo.Substring(indexOfProduct, (indexOfVersion - indexOfProduct));
                 response.data.softwareName = GetValue(productName);
@@ -41,7 +41,7 @@ namespace DeviceSearchUtility.Controllers {
                 String version = verinfo.Substring(indexOfVersion, (indexOfDate - indexOfVersion));
                 response.data.version = "v" + GetValue(version);
 
-                String date = verinfo.Substring(indexOfDate, (indexOfTag - indexOfDate));
+                String date = verinfo.Substring(indexOfDate, (indexOfCompany - indexOfDate));
                 response.data.buildDate = "Build " + GetValue(date);
 
             }
