@@ -67,7 +67,7 @@ internal class Program
 #pragma warning restore CA5359 // Do Not Disable Certificate Validation
 
             // Set a custom certificate validation callback function: a valid certificate, or the device.pfx one that this program serves
-            handler.ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+            handler.ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
             {
                 return policyErrors == System.Net.Security.SslPolicyErrors.None
                     || cert?.RawData.SequenceEqual(System.Security.Cryptography.X509Certificates.X509CertificateLoader
@@ -105,9 +105,9 @@ internal class Program
         app.UseWebSockets(webSocketOptions);
         app.UseHttpsRedirection();
 
-        var options2 = new DefaultFilesOptions();
-        options2.DefaultFileNames.Clear();
-        options2.DefaultFileNames.Add("index.html");
+        var defaultFilesOptions = new DefaultFilesOptions();
+        defaultFilesOptions.DefaultFileNames.Clear();
+        defaultFilesOptions.DefaultFileNames.Add("index.html");
 
         app.Use(async (context, next) =>
         {
@@ -125,7 +125,7 @@ internal class Program
 
         Selmeria.Device.Job.Setting.wwwrootPath = builder.Environment.WebRootPath;
 
-        app.UseDefaultFiles(options2);
+        app.UseDefaultFiles(defaultFilesOptions);
 
         FileExtensionContentTypeProvider provider = new FileExtensionContentTypeProvider();
         provider.Mappings[".ini"] = "application/octet-stream";
