@@ -43,8 +43,6 @@ namespace DeviceSearchUtility.Controllers {
         [ProducesResponseType(200)]
         public ObjectResult PostAllowListSetting(RequestAllowList request)
         {
-            ObjectResult result;
-
             // Local data
             var allowList = new DsAllowListBehavior();
             var allowListUCO = new DsAllowListUCO();
@@ -54,8 +52,7 @@ namespace DeviceSearchUtility.Controllers {
             allowListUCO.SetAllowList(request);
             allowList._restfulApiComplete = true;
 
-            result = StatusCode(200, "");
-            return result;
+            return StatusCode(200, "");
         }
 
         #region websocket function
@@ -107,8 +104,7 @@ namespace DeviceSearchUtility.Controllers {
             reqdt["eventType"] = eventType;
             reqdt["status"] = status;
             reqdt["data"] = dataht;
-            string reqStringData = "";
-            reqStringData = Newtonsoft.Json.JsonConvert.SerializeObject(reqdt);
+            string reqStringData = Newtonsoft.Json.JsonConvert.SerializeObject(reqdt);
             wsHandler.Broadcast(reqStringData);
         }
         #endregion

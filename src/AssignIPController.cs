@@ -117,8 +117,7 @@ namespace DeviceSearchUtility.Controllers
             reqdt["eventType"] = eventType;
             reqdt["status"] = status;
             reqdt["data"] = dataht;
-            string reqStringData = "";
-            reqStringData = Newtonsoft.Json.JsonConvert.SerializeObject(reqdt);
+            string reqStringData = Newtonsoft.Json.JsonConvert.SerializeObject(reqdt);
             wsHandler.Broadcast(reqStringData);
         }
         #endregion

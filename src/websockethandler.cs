@@ -38,8 +38,6 @@ namespace DeviceSearchUtility {
             //Buffer for the data received
             var buffer = new byte[1024 * 4];
 
-            //Default storage path
-            string wsdir = "temp";
             try
             {
                 //Try to add this websocket connect to the list
@@ -178,8 +176,7 @@ namespace DeviceSearchUtility {
             WebSocketHandler wsHandler = new WebSocketHandler();
             Hashtable dataht = new Hashtable();
             dataht["message"] = message;
-            string reqStringData = "";
-            reqStringData = Newtonsoft.Json.JsonConvert.SerializeObject(dataht);
+            string reqStringData = Newtonsoft.Json.JsonConvert.SerializeObject(dataht);
             wsHandler.Broadcast(reqStringData);
         }
         #endregion
