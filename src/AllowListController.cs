@@ -28,12 +28,12 @@ namespace DeviceSearchUtility.Controllers {
             allowListUCO.allowListBehavior = allowList;
 
             response.data.hostRule = allowListUCO.GetHostRuleList();
-            var ResultCode = allowListUCO.GetAllowList(request, ref _allow, ref _rule, ref _maxRulesNumber);
+            var resultCode = allowListUCO.GetAllowList(request, ref _allow, ref _rule, ref _maxRulesNumber);
             response.data.enable = _allow;
             response.data.rule = _rule;
             response.data.maxRulesNumber = _maxRulesNumber;
 
-            if (ResultCode == -1)
+            if (resultCode == -1)
                 response.data.message = "Failed to login";
 
             // Response Data
