@@ -66,14 +66,6 @@ namespace DeviceSearchUtility {
                 WebSockets.TryRemove(webSocket.GetHashCode(), out _);
                 //Send closewebsocket message to the front-end
                 WSClose($"{webSocket.GetHashCode()} closed the WebSocket connection.");
-
-                if (WebSockets.Count == 0)
-                {
-                    //List cache of device
-                    Selmeria.Device.TPEInformation.DsList.OneInfoList.Clear();
-                    //stop looking for device
-                    Selmeria.Device.Scanning.DsFindDevice.StopFindDevice();
-                }
             }
             catch (WebSocketException ex)
             {
@@ -94,14 +86,6 @@ namespace DeviceSearchUtility {
                 //Send closewebsocket message to the front-end
                 WSClose($"{webSocket.GetHashCode()} WebSocket connection closed unexpectedly.");
 
-                if (WebSockets.Count == 0)
-                {
-                    //List cache of device
-                    Selmeria.Device.TPEInformation.DsList.OneInfoList.Clear();
-                    //stop looking for device
-                    Selmeria.Device.Scanning.DsFindDevice.StopFindDevice();
-                }
-
             }
             catch (Exception ex)
             {
@@ -112,13 +96,14 @@ namespace DeviceSearchUtility {
                 WebSockets.TryRemove(webSocket.GetHashCode(), out _);
                 //Send closewebsocket message to the front-end
                 WSClose($"{webSocket.GetHashCode()} WebSocket connection closed unexpectedly due to{ex.Message}");
-                if (WebSockets.Count == 0)
-                {
-                    //List cache of device
-                    Selmeria.Device.TPEInformation.DsList.OneInfoList.Clear();
-                    //stop looking for device
-                    Selmeria.Device.Scanning.DsFindDevice.StopFindDevice();
-                }
+            }
+
+            if (WebSockets.Count == 0)
+            {
+                //List cache of device
+                Selmeria.Device.TPEInformation.DsList.OneInfoList.Clear();
+                //stop looking for device
+                Selmeria.Device.Scanning.DsFindDevice.StopFindDevice();
             }
         }
         #region websocket send function
