@@ -116,18 +116,7 @@ namespace DeviceSearchUtility {
             {
                 if (webSocket.State == WebSocketState.Open && idx == webSocket.GetHashCode())
                 {
-                    try
-                    {
-                        //One send at a time on each connection; a client that drops meanwhile is removed by ProcessWebSocket
-                        lock (webSocket)
-                        {
-                            webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("Exception: " + ex.Message);
-                    }
+                    Send(webSocket, arraySegment);
                 }
             });
         }
@@ -140,21 +129,25 @@ namespace DeviceSearchUtility {
             {
                 if (webSocket.State == WebSocketState.Open)
                 {
-                    try
-                    {
-                        //One send at a time on each connection; a client that drops meanwhile is removed by ProcessWebSocket
-                        lock (webSocket)
-                        {
-                            webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Console.WriteLine("Exception: " + ex.Message);
-                    }
+                    Send(webSocket, arraySegment);
                 }
             });
 
+        }
+        //One send at a time on each connection; a client that drops meanwhile is removed by ProcessWebSocket
+        private static void Send(WebSocket webSocket, ArraySegment<byte> arraySegment)
+        {
+            try
+            {
+                lock (webSocket)
+                {
+                    webSocket.SendAsync(arraySegment, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Exception: " + ex.Message);
+            }
         }
         public void WSClose(string message)
         {
