@@ -67,11 +67,12 @@ internal class Program
 #pragma warning restore CA5359 // Do Not Disable Certificate Validation
 
             // Set a custom certificate validation callback function: a valid certificate, or the device.pfx one that this program serves
+            var deviceCertificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader
+                .LoadPkcs12FromFile(Path.Combine(builder.Environment.ContentRootPath, "device.pfx"), "<pfx-password>").RawData;
             handler.ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
             {
                 return policyErrors == System.Net.Security.SslPolicyErrors.None
-                    || cert?.RawData.SequenceEqual(System.Security.Cryptography.X509Certificates.X509CertificateLoader
-                        .LoadPkcs12FromFile(Path.Combine(builder.Environment.ContentRootPath, "device.pfx"), "<pfx-password>").RawData) == true;
+                    || cert?.RawData.SequenceEqual(deviceCertificate) == true;
             };
 
             return handler;
